@@ -122,7 +122,7 @@ namespace MceHotmailReader
 
           while (i < iSubjectLength)
           {
-            if ((iPos > -1) && (iPos < 30))
+            if ((iPos > -1) && (iPos - i < 30))
               i = iPos;
             else
             {
@@ -777,6 +777,8 @@ namespace MceHotmailReader
 
     public MailManager()
     {
+      if (Environment.GetEnvironmentVariable("HOTMAIL_SERVER") != null)
+        m_sServer = Environment.GetEnvironmentVariable("HOTMAIL_SERVER");
     }
 
     public int Login(string username, string password)
