@@ -87,6 +87,7 @@ namespace HttpMailServer
         return;
 
       string sPath = request.Url.AbsolutePath;
+      string sFile = Path.Combine(m_sFolder, Path.GetFileName(sPath));
       if ((request.HttpMethod == "PROPFIND") && (sPath == SERVICE_PATH))
         Answer(response, 207, "text/xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n" +
                "<D:multistatus xmlns:D=\"DAV:\" xmlns:hm=\"urn:schemas:httpmail:\">" +
@@ -96,12 +97,10 @@ namespace HttpMailServer
                "</D:multistatus>");
       else if ((request.HttpMethod == "PROPFIND") && (sPath == INBOX_PATH))
         Answer(response, 207, "text/xml", ListInbox());
-      else if ((request.HttpMethod == "GET") && sPath.StartsWith(INBOX_PATH) &&
-               File.Exists(Path.Combine(m_sFolder, Path.GetFileName(sPath))))
+      else if ((request.HttpMethod == "GET") && sPath.StartsWith(INBOX_PATH) && File.Exists(sFile))
       {
-        string sName = Path.GetFileName(sPath);
-        m_readMessages[sName] = true;
-        Answer(response, 200, "message/rfc822", File.ReadAllText(Path.Combine(m_sFolder, sName)));
+        m_readMessages[Path.GetFileName(sFile)] = true;
+        Answer(response, 200, "message/rfc822", File.ReadAllText(sFile));
       }
       else
         Answer(response, 404, "text/plain", "X-Dav-Error: 404 Not Found: " + sPath + "\r\n");
