@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.IO;
 using MSXML2;
 using System.Xml;
+using System.Text.RegularExpressions;
 
 namespace MceHotmailReader
 {
@@ -447,6 +448,11 @@ namespace MceHotmailReader
           break;
       }
 
+      // drop the other active tags, and what is left of the ones above, keeping the text they enclose
+      sHtml = Regex.Replace(sHtml, "</?(script|select|input|iframe|frame|frameset|object|embed|applet|meta|link|base)\\b[^>]*>", "", RegexOptions.IgnoreCase);
+
+      // drop event handler attributes
+      sHtml = Regex.Replace(sHtml, "([\\s/\"'])on\\w+\\s*=\\s*(\"[^\"]*\"|'[^']*'|[^\\s>\"']*)", "$1", RegexOptions.IgnoreCase);
 
       return sHtml;
     }
@@ -454,7 +460,7 @@ namespace MceHotmailReader
     private string ExpandQuotedCodes(string sBody)
     {
       sBody = sBody.Replace("=\r\n", "");
-      sBody = sBody.Replace("=20", "");
+      sBody = sBody.Replace("=20", " ");
       sBody = sBody.Replace("=EF=BB=BF", "");
       sBody = sBody.Replace("=0A", "\r\n");
 
@@ -483,6 +489,8 @@ namespace MceHotmailReader
     private string DecodeBase64String(string sString, string sCharSet)
     {
       byte[] data = Convert.FromBase64String(sString);
+      if (sCharSet == null)
+        sCharSet = "us-ascii"; // the MIME default
       switch (sCharSet.ToLower())
       {
         case "utf-8":
@@ -490,15 +498,22 @@ namespace MceHotmailReader
           break;
 
         case "windows-1251":
-          sString = System.Text.Encoding.UTF8.GetString(data);
+          sString = System.Text.Encoding.GetEncoding("windows-1251").GetString(data);
           break;
 
         case "koi8-r":
-          sString = System.Text.Encoding.UTF7.GetString(data);
+          sString = System.Text.Encoding.GetEncoding("koi8-r").GetString(data);
           break;
 
         default:
-          // Do nothing
+          try
+          {
+            sString = System.Text.Encoding.GetEncoding(sCharSet).GetString(data);
+          }
+          catch (ArgumentException)
+          {
+            // Do nothing: a charset unknown here leaves the text as it came
+          }
           break;
       }
 
@@ -580,7 +595,7 @@ namespace MceHotmailReader
             int iNameOfEncodingStart = iEncodingStart + 2;
             string sEncoding = sString.Substring(iPos + 2, iEncodingStart - iPos - 2).ToLower();
             string sDataToDecode = sString.Substring(iNameOfEncodingStart + 1, iEncodingEnd - iNameOfEncodingStart - 1);
-            sDataToDecode = fBinary ? DecodeBase64String(sDataToDecode, sEncoding) : ExpandQuotedCodes(sDataToDecode.Replace("_", " "));
+            sDataToDecode = fBinary ? System.Web.HttpUtility.HtmlEncode(DecodeBase64String(sDataToDecode, sEncoding)) : ExpandQuotedCodes(sDataToDecode.Replace("_", " "));
             iEncodingLen = iEncodingEnd - iPos + 2;
 
             // Replace the encoded string with the clear equivalent
@@ -798,10 +813,10 @@ namespace MceHotmailReader
       m_xmlHttp = new ServerXMLHTTP();
       m_xmlHttp.open("PROPFIND", m_sServer, false, username, password);
 
-      m_xmlHttp.setRequestHeader("PROPFIND", sFolderListQuery);
+      m_xmlHttp.setRequestHeader("Content-Type", "text/xml");
       try
       {
-        m_xmlHttp.send(null);
+        m_xmlHttp.send(sFolderListQuery);
         iRet = ParseFolderList(m_xmlHttp.responseText);
       }
       catch
@@ -857,7 +872,7 @@ namespace MceHotmailReader
       string sMessage = null;
       try
       {
-        m_xmlHttp.open("GET", message.MessageBodyUrl, false, null, null);
+        m_xmlHttp.open("GET", System.Web.HttpUtility.HtmlDecode(message.MessageBodyUrl), false, null, null);
         m_xmlHttp.send(null);
         sMessage = m_xmlHttp.responseText;
 
@@ -934,7 +949,7 @@ namespace MceHotmailReader
                 break;
             }
 
-          if (reader.NodeType == XmlNodeType.Element)
+          if ((reader.NodeType == XmlNodeType.Element) && !reader.IsEmptyElement)
             switch (reader.Name)
             {
               case "D:href":

@@ -127,8 +127,12 @@ namespace MceHotmailReader.Tests
       Assert.Contains("here is the caf&#233; cr&#232;me recipe I promised: two cups of strong coffee, a little cream", sBody);
       Assert.StartsWith("Bonjour,<br>\r\n<br>\r\n", sBody);
 
-      sBody = manager.GetMessageDetails(2, 255, 255, 255, 255, 255).Body;
+      Message offers = manager.GetMessageDetails(2, 255, 255, 255, 255, 255);
+      Assert.Equal("Shop &amp; Co Newsletter &lt;news@shop.example.com&gt;", offers.FromDetails);
+      sBody = offers.Body;
       Assert.Contains("See <u>all offers</u> now.", sBody);
+      Assert.DoesNotContain("onload", sBody);
+      Assert.DoesNotContain("iframe", sBody);
       Assert.DoesNotContain("tracking", sBody);
       Assert.DoesNotContain("INPUT", sBody.ToUpper());
       Assert.DoesNotContain("Small", sBody);
@@ -138,10 +142,24 @@ namespace MceHotmailReader.Tests
     public void GetMessageDetailsOfARemovedMessageGivesTheServersError()
     {
       MailManager manager = SignedInWithInbox();
-      File.Delete(Path.Combine(m_sFolder, "3-offers.eml"));
+      File.Delete(Path.Combine(m_sFolder, "3-offers&news.eml"));
 
       Assert.Null(manager.GetMessageDetails(2, 255, 255, 255, 255, 255));
       Assert.Contains("404 Not Found", manager.GetLastErrorText());
+    }
+
+    [Fact]
+    public void MessageDecodesBase64TextInItsCharset()
+    {
+      Assert.Equal("Привет", Base64Body("; charset=windows-1251", "z/Do4uXy"));
+      Assert.Equal("Привет", Base64Body("; charset=koi8-r", "8NLJ18XU"));
+      Assert.Equal("Gr&#252;&#223;e", Base64Body("; charset=iso-8859-1", "R3L832U="));
+      Assert.Equal("Hello", Base64Body("", "SGVsbG8="));
+    }
+
+    static string Base64Body(string sCharset, string sBase64)
+    {
+      return new Message().PrepareMessageForDisplay("Content-Type: text/plain" + sCharset + "\r\nContent-Transfer-Encoding: base64\r\n\r\n" + sBase64);
     }
   }
 }

@@ -147,7 +147,7 @@ namespace HttpMailServer
         sHeader = "\r\n" + sHeader.Replace("\r\n\t", " ").Replace("\r\n ", " ");
 
         DateTimeOffset dtDate = DateTimeOffset.Parse(HeaderField(sHeader, "Date"), CultureInfo.InvariantCulture);
-        sb.Append("<D:response><D:href>" + m_sBaseUrl + INBOX_PATH + sName + "</D:href><D:propstat><D:prop>" +
+        sb.Append("<D:response><D:href>" + SecurityElement.Escape(m_sBaseUrl + INBOX_PATH + sName) + "</D:href><D:propstat><D:prop>" +
                   "<hm:read>" + (m_readMessages.ContainsKey(sName) ? "1" : "0") + "</hm:read>" +
                   "<m:to>" + SecurityElement.Escape(HeaderField(sHeader, "To")) + "</m:to>" +
                   "<m:from>" + SecurityElement.Escape(HeaderField(sHeader, "From")) + "</m:from>" +

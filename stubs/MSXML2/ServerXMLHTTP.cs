@@ -27,7 +27,11 @@ namespace MSXML2
 
     public void setRequestHeader(string bstrHeader, string bstrValue)
     {
-      m_request.Headers[bstrHeader] = bstrValue;
+      // HttpWebRequest takes its content type only as a property
+      if (String.Compare(bstrHeader, "Content-Type", true) == 0)
+        m_request.ContentType = bstrValue;
+      else
+        m_request.Headers[bstrHeader] = bstrValue;
     }
 
     public void send(object varBody)
