@@ -592,10 +592,10 @@ namespace MceHotmailReader
           if ((iEncodingEnd != -1) && (iPos < iEncodingStart) && (iEncodingStart < iEncodingEnd))
           {
             int iEncodingLen;
-            int iNameOfEncodingStart = iEncodingStart + 2;
-            string sEncoding = sString.Substring(iPos + 2, iEncodingStart - iPos - 2).ToLower();
-            string sDataToDecode = sString.Substring(iNameOfEncodingStart + 1, iEncodingEnd - iNameOfEncodingStart - 1);
-            sDataToDecode = fBinary ? System.Web.HttpUtility.HtmlEncode(DecodeBase64String(sDataToDecode, sEncoding)) : ExpandQuotedCodes(sDataToDecode.Replace("_", " "));
+            int iEncodingNameEnd = iEncodingStart + 2;
+            string sCharSet = sString.Substring(iPos + 2, iEncodingStart - iPos - 2).ToLower();
+            string sDataToDecode = sString.Substring(iEncodingNameEnd + 1, iEncodingEnd - iEncodingNameEnd - 1);
+            sDataToDecode = fBinary ? System.Web.HttpUtility.HtmlEncode(DecodeBase64String(sDataToDecode, sCharSet)) : ExpandQuotedCodes(sDataToDecode.Replace("_", " "));
             iEncodingLen = iEncodingEnd - iPos + 2;
 
             // Replace the encoded string with the clear equivalent
@@ -917,7 +917,7 @@ namespace MceHotmailReader
                         "</D:prop>" +
                         "</D:propfind>";
 
-        ArrayList List = new ArrayList();
+        ArrayList messages = new ArrayList();
         m_xmlHttp.open("PROPFIND", sFolder, false, null, null);
         m_xmlHttp.send(sQuery);
 
@@ -944,7 +944,7 @@ namespace MceHotmailReader
                 break;
 
               case XmlNodeType.EndElement:
-                List.Add(message);
+                messages.Add(message);
                 message = null;
                 break;
             }
@@ -995,8 +995,8 @@ namespace MceHotmailReader
             }
         }
 
-        m_LoadInboxReturnValue = List.Count;
-        return List;
+        m_LoadInboxReturnValue = messages.Count;
+        return messages;
       }
       catch
       {
