@@ -559,7 +559,7 @@ namespace MceHotmailReader
           iPos = iEndTag;
         }
 
-        iPos = sString.IndexOf("&", iPos = iPos + 1);
+        iPos = sString.IndexOf("&", iPos + 1);
       }
 
       return iLength;
@@ -1044,11 +1044,9 @@ namespace MceHotmailReader
       if (sBuffer.IndexOf("X-Dav-Error:") > -1)
       {
         // count the number of line termiation
-        char[] p = sBuffer.ToCharArray();
-        int i = 0;
         int iLines = 0;
-        for (; i < p.Length; i++)
-          if (p[i] == '\n')
+        for (int i = 0; i < sBuffer.Length; i++)
+          if (sBuffer[i] == '\n')
             iLines++;
 
         if (iLines <= 5)
