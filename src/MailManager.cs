@@ -221,7 +221,7 @@ namespace MceHotmailReader
 
         sData = sMimeConfiguration.Substring(iHeaderPos + sFieldName.Length);
         
-        // if the header field continud on multiple lines, append the lines together
+        // if the header field continues on multiple lines, append the lines together
         while (true)
         {
           int iEOLPos = sData.IndexOf("\r\n");
@@ -1043,7 +1043,7 @@ namespace MceHotmailReader
     {
       if (sBuffer.IndexOf("X-Dav-Error:") > -1)
       {
-        // count the number of line termiation
+        // count the number of line terminations
         int iLines = 0;
         for (int i = 0; i < sBuffer.Length; i++)
           if (sBuffer[i] == '\n')
@@ -1065,7 +1065,7 @@ namespace MceHotmailReader
       {
         String sError = String.Empty;
 
-        // there can be multiple occurences of X-Dav-Error within the buffer,
+        // there can be multiple occurrences of X-Dav-Error within the buffer,
         // we need to combine them all.  They are separated by line feeds
         String sXDavHeader = "X-Dav-";
         int iPos = sBuffer.IndexOf(sXDavHeader);
