@@ -497,14 +497,6 @@ namespace MceHotmailReader
           sString = System.Text.Encoding.UTF8.GetString(data);
           break;
 
-        case "windows-1251":
-          sString = System.Text.Encoding.GetEncoding("windows-1251").GetString(data);
-          break;
-
-        case "koi8-r":
-          sString = System.Text.Encoding.GetEncoding("koi8-r").GetString(data);
-          break;
-
         default:
           try
           {
